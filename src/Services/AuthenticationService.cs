@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Extensions.Msal;
 using ezsshShared.Services;
+using AppConfig = Microsoft.Identity.Client.AppConfig;
 
 namespace ezssh.Services;
 
@@ -16,6 +17,8 @@ namespace ezssh.Services;
 /// </summary>
 public static class AuthenticationService
 {
+    private static readonly string AuthorityHost = Environment.GetEnvironmentVariable("EZSSH_AUTHORITY_HOST") ?? "https://login.microsoftonline.com";
+
     /// <summary>
     /// This tries the cached account silently first and falls back to a browser sign-in. The
     /// account that signs in interactively need not match userName.
@@ -26,7 +29,7 @@ public static class AuthenticationService
         // cache entries by client, so a different registration would not see these accounts. The
         // common authority accepts work, school and personal accounts.
         var app = PublicClientApplicationBuilder.Create("<client-id>")
-            .WithAuthority("https://login.microsoftonline.com/common", true)
+            .WithAuthority($"{AuthorityHost}/common", true)
             .WithRedirectUri("http://localhost:6969")
             .Build();
         
@@ -92,7 +95,7 @@ public static class AuthenticationService
     {
         var app = ConfidentialClientApplicationBuilder.Create(appId)
             .WithClientSecret(clientSecret)
-            .WithAuthority($"https://login.microsoftonline.com/{tenantId}", true)
+            .WithAuthority($"{AuthorityHost}/{tenantId}", true)
             .Build();
 
         // Service principal uses .default scopes
@@ -115,7 +118,7 @@ public static class AuthenticationService
         
         var app = ConfidentialClientApplicationBuilder.Create(appId)
             .WithCertificate(cert)
-            .WithAuthority($"https://login.microsoftonline.com/{tenantId}", true)
+            .WithAuthority($"{AuthorityHost}/{tenantId}", true)
             .Build();
 
         // Service principal uses .default scopes
@@ -132,7 +135,7 @@ public static class AuthenticationService
     public static async Task Logout(string userName)
     {
         var app = PublicClientApplicationBuilder.Create("<client-id>")
-            .WithAuthority("https://login.microsoftonline.com/common", true)
+            .WithAuthority($"{AuthorityHost}/common", true)
             .WithRedirectUri("http://localhost:6969")
             .Build();
         
