@@ -37,7 +37,14 @@ public class JobTests
     internal static (int Code, string Output) Ezssh(string input, params string[] args) =>
         Run("dotnet", args.Prepend(Path.Combine(AppContext.BaseDirectory, "ezssh.dll")), input);
 
-    internal static void Login(params string[] args) => Assert.Equal(0, Ezssh("", args.Prepend("login").ToArray()).Code);
+    /// <summary>
+    /// A browser login starts from an empty token cache, so the sign-in really runs.
+    /// </summary>
+    internal static void Login(params string[] args)
+    {
+        if (args.Length == 0) Ezssh("", "logout");
+        Assert.Equal(0, Ezssh("", args.Prepend("login").ToArray()).Code);
+    }
 
     internal static int SshdLogins() =>
         File.ReadAllLines(Path.Combine(State, "sshd.log")).Count(l => l.Contains("Accepted publickey for root"));
@@ -81,6 +88,7 @@ public class JobTests
     [InlineData(CertApp, "--service-principal", "--username", CertApp, "--certificate", "{state}/sp-cert.pem", "--tenant", "t1")]
     public void Login_EachFlowSignsInAndTheNextJobUsesIt(string who, params string[] options)
     {
+        Ezssh("", "logout");
         var login = Ezssh("", options.Select(o => o.Replace("{state}", State)).Prepend("login").ToArray());
         Assert.Equal(0, login.Code);
         Assert.Contains($"Logged in as {who}", login.Output);
