@@ -158,8 +158,14 @@ public class MagicManager
         }
 
         var token = await GetAccessTokenAsync();
-        var failed = token == null;
-        foreach (var line in lines.Skip(1).TakeWhile(_ => token != null))
+        if (token == null)
+        {
+            if (setExitCode) Environment.ExitCode = 1;
+            return;
+        }
+
+        var failed = false;
+        foreach (var line in lines.Skip(1))
         {
             var cells = line.Split(',').Select(c => c.Trim()).ToList();
             string Cell(string name) => columns.IndexOf(name) is var i && i >= 0 && i < cells.Count ? cells[i] : "";
@@ -174,7 +180,7 @@ public class MagicManager
             _consoleService.WriteLine($"--- {sshInfo.EndpointFull}");
             var args = new List<string> { "-i", _keyFile, "-p", sshInfo.Port.ToString(), sshInfo.EndpointFull };
             if (!string.IsNullOrWhiteSpace(command)) args.Add(command);
-            if ((sshInfo.Jit && !await RequestJitAsync(sshInfo, token!)) || !await GetCertificateAsync(sshInfo, token!) || RunProcess("ssh", args) != 0)
+            if ((sshInfo.Jit && !await RequestJitAsync(sshInfo, token)) || !await GetCertificateAsync(sshInfo, token) || RunProcess("ssh", args) != 0)
             {
                 _consoleService.WriteError($"Failed on {sshInfo.EndpointFull}");
                 failed = true;
