@@ -98,7 +98,7 @@ public class MagicManager
             _consoleService.WriteSuccess($"Logged in as {who}");
             return 0;
         }
-        catch (Exception ex) when (ex is MsalException or InvalidOperationException)
+        catch (Exception ex) when (ex is MsalException or InvalidOperationException or IOException or System.Security.Cryptography.CryptographicException)
         {
             _consoleService.WriteError($"Login failed: {ex.Message}");
             return 1;
