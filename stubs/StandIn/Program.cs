@@ -72,7 +72,7 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpRequest req) =>
             var ok = sp?["secret"] != null
                 ? (string)sp["secret"]! == f["client_secret"]
                 : sp != null && AssertionIsValid(f["client_assertion"].ToString(), clientId, Path.Combine(state, (string)sp["certificate"]!));
-            if (!ok) return OAuthError("invalid_client", $"AADSTS7000215: Invalid client secret or assertion provided for {clientId}.", 401);
+            if (!ok) return OAuthError("invalid_client", $"Invalid client secret or assertion provided for {clientId}.", 401);
             return Results.Json(new
             {
                 token_type = "Bearer", expires_in = 3600, ext_expires_in = 3600,

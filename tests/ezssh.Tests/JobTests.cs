@@ -111,7 +111,7 @@ public class JobTests
     [InlineData("needs --username, --tenant", "--service-principal", "--username", SecretApp, "--password", "x")]
     [InlineData("needs --username, --tenant", "--service-principal", "--username", SecretApp, "--tenant", "t1")]
     [InlineData("needs --username, --tenant", "--service-principal", "--username", SecretApp, "--password", "x", "--certificate", "c.pem", "--tenant", "t1")]
-    [InlineData("AADSTS7000215", "--service-principal", "--username", SecretApp, "--password", "wrong", "--tenant", "t1")]
+    [InlineData("Invalid client secret or assertion provided", "--service-principal", "--username", SecretApp, "--password", "wrong", "--tenant", "t1")]
     public void Login_ServicePrincipalErrorsReturnOne(string message, params string[] options)
     {
         var login = Ezssh("", options.Prepend("login").ToArray());
