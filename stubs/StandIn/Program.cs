@@ -215,7 +215,8 @@ bool AssertionIsValid(string assertion, string clientId, string certificateFile)
 static string ResourceOf(string scope)
 {
     var api = scope.Split(' ').FirstOrDefault(s => s.StartsWith("api://")) ?? scope;
-    return api[..Math.Max(api.LastIndexOf('/'), "api://".Length - 1)];
+    var slash = api.LastIndexOf('/');
+    return slash > "api://".Length ? api[..slash] : api;
 }
 
 static string GuidOf(string name) => new Guid(MD5.HashData(Encoding.UTF8.GetBytes(name))).ToString();
