@@ -113,13 +113,9 @@ public class MagicManager
     {
         var exitCode = 1;
         var token = await GetAccessTokenAsync();
-        if (token != null && (!sshInfo.Jit || await RequestJitAsync(sshInfo, token)) && await GetCertificateAsync(sshInfo, token)
-            && (!sshInfo.Agent || AddToAgent()))
+        if (token != null && await GetAccessAsync(sshInfo, token) && (!sshInfo.Agent || AddToAgent()))
         {
-            var args = new List<string> { "-i", _keyFile, "-p", sshInfo.Port.ToString() };
-            if (sshInfo.Agent) args.Add("-A");
-            args.Add($"{sshInfo.UserName}@{sshInfo.Endpoint}");
-            exitCode = RunProcess("ssh", args);
+            exitCode = RunProcess("ssh", SshArguments(sshInfo, sshInfo.Agent ? "-A" : null));
         }
         if (setExitCode) Environment.ExitCode = exitCode;
     }
@@ -178,9 +174,9 @@ public class MagicManager
             };
 
             _consoleService.WriteLine($"--- {sshInfo.EndpointFull}");
-            var args = new List<string> { "-i", _keyFile, "-p", sshInfo.Port.ToString(), sshInfo.EndpointFull };
+            var args = SshArguments(sshInfo);
             if (!string.IsNullOrWhiteSpace(command)) args.Add(command);
-            if ((sshInfo.Jit && !await RequestJitAsync(sshInfo, token)) || !await GetCertificateAsync(sshInfo, token) || RunProcess("ssh", args) != 0)
+            if (!await GetAccessAsync(sshInfo, token) || RunProcess("ssh", args) != 0)
             {
                 _consoleService.WriteError($"Failed on {sshInfo.EndpointFull}");
                 failed = true;
@@ -316,6 +312,25 @@ public class MagicManager
             _consoleService.WriteError($"Certificate request for {sshInfo.UserName}@{sshInfo.Endpoint} refused: {ex.Message}");
             return false;
         }
+    }
+
+    /// <summary>
+    /// Requests JIT access when the request asks for it, then gets the certificate.
+    /// </summary>
+    private async Task<bool> GetAccessAsync(SSHInputModel sshInfo, string token)
+    {
+        return (!sshInfo.Jit || await RequestJitAsync(sshInfo, token)) && await GetCertificateAsync(sshInfo, token);
+    }
+
+    /// <summary>
+    /// ssh's arguments for the key and its certificate, the port, any extra option and the target.
+    /// </summary>
+    private List<string> SshArguments(SSHInputModel sshInfo, string option = null)
+    {
+        var args = new List<string> { "-i", _keyFile, "-p", sshInfo.Port.ToString() };
+        if (option != null) args.Add(option);
+        args.Add($"{sshInfo.UserName}@{sshInfo.Endpoint}");
+        return args;
     }
 
     private async Task<bool> RequestJitAsync(SSHInputModel sshInfo, string token)

@@ -34,8 +34,10 @@ public class JobTests
         return (process.ExitCode, output.Result + error.Result);
     }
 
-    internal static (int Code, string Output) Ezssh(string input, params string[] args) =>
-        Run("dotnet", args.Prepend(Path.Combine(AppContext.BaseDirectory, "ezssh.dll")), input);
+    internal static (int Code, string Output) Ezssh(string input, params string[] args) => EzsshWith(null, input, args);
+
+    internal static (int Code, string Output) EzsshWith(Dictionary<string, string>? env, string input, params string[] args) =>
+        Run("dotnet", args.Prepend(Path.Combine(AppContext.BaseDirectory, "ezssh.dll")), input, env);
 
     /// <summary>
     /// A browser login starts from an empty token cache, so the sign-in really runs.
@@ -69,14 +71,12 @@ public class JobTests
             response.OutputStream.Write("""{"version":"9.9.9"}"""u8);
         });
 
-        var newer = Run("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "ezssh.dll"), "logout", "-u", "nobody@example" },
-            env: new() { ["EZSSH_API_URL"] = $"http://localhost:{port}/api" });
+        var newer = EzsshWith(new() { ["EZSSH_API_URL"] = $"http://localhost:{port}/api" }, "", "logout", "-u", "nobody@example");
         Assert.Equal(0, newer.Code);
         Assert.Contains("9.9.9", newer.Output);
 
         Login();
-        var offline = Run("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "ezssh.dll"), "logout", "-u", User },
-            env: new() { ["EZSSH_API_URL"] = "http://localhost:1/api" });
+        var offline = EzsshWith(new() { ["EZSSH_API_URL"] = "http://localhost:1/api" }, "", "logout", "-u", User);
         Assert.Equal(0, offline.Code);
         Assert.Contains($"Successfully logged out user: {User}", offline.Output);
     }
@@ -175,8 +175,7 @@ public class JobTests
     public void Logout_RemovesTheNamedAccountOrAll()
     {
         Login();
-        Assert.Equal(0, Run("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "ezssh.dll"), "interactive", "-u", "bob@contoso.example" },
-            "x\n", new() { ["STANDIN_USER"] = "bob@contoso.example" }).Code);
+        Assert.Equal(0, EzsshWith(new() { ["STANDIN_USER"] = "bob@contoso.example" }, "x\n", "interactive", "-u", "bob@contoso.example").Code);
 
         var one = Ezssh("", "logout", "-u", "BOB@contoso.example");
         Assert.Contains("Successfully logged out user: BOB@contoso.example", one.Output);
