@@ -331,7 +331,7 @@ namespace ezssh.Managers
         private bool ValidateEndpoint(SSHInputModel sshInput)
         {
             if (string.IsNullOrWhiteSpace(sshInput.EndpointFull) 
-                || !System.Text.RegularExpressions.Regex.IsMatch(sshInput.EndpointFull, "[a-z_][a-z0-9_-]*[$]?@[a-z._0-9-]*"))
+                || !System.Text.RegularExpressions.Regex.IsMatch(sshInput.EndpointFull, "[a-z_][a-z0-9_-]*[$]?@[a-zA-Z._0-9-]+"))
             {
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine("Error processing the ssh endpoint, please make sure you are using the correct format: user@endpoint");

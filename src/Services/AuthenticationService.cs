@@ -189,11 +189,10 @@ public static class AuthenticationService
         
         while(true)
         {
-            // End of input reads as an empty answer, which is rejected like any other non-number.
-            var answer = Console.ReadLine()?.Trim() ?? string.Empty;
+            var answer = Console.ReadLine()?.Trim();
 
-            // Null tells GetTokenAsync to go to interactive sign-in.
-            if (answer.Equals("x", StringComparison.InvariantCultureIgnoreCase)) return null;
+            // Null tells GetTokenAsync to go to interactive sign-in; end of input answers like x.
+            if (answer == null || answer.Equals("x", StringComparison.InvariantCultureIgnoreCase)) return null;
             try {
                 // Non-numbers and values outside the int range throw and land in the catch.
                 // In-range numbers that are not a list position are rejected by the check below.

@@ -112,23 +112,23 @@ public static class CredentialStoreService
 
     private static void StoreClientSecretMac(string clientSecret)
     {
-        // ArgumentList passes each item as a separate argument, so a secret with spaces stays
-        // whole. -U updates an existing item instead of failing on a duplicate.
+        // security -i reads the command from standard input, so the secret does not appear in the
+        // argument list. The secret is quoted, so one with spaces stays whole. -U updates an
+        // existing item instead of failing on a duplicate.
         var psi = new ProcessStartInfo("/usr/bin/security")
         {
-            ArgumentList =
-            {
-                "add-generic-password",
-                "-U", "-s", MacOsKeychainServiceName, "-a", MacOsKeychainAccountName,
-                "-w", clientSecret
-            },
+            ArgumentList = { "-i" },
+            RedirectStandardInput = true,
             RedirectStandardError = true
         };
-        var process = Process.Start(psi);
+        using var process = Process.Start(psi);
         if (process == null)
         {
             throw new InvalidOperationException("Failed to start macOS security command.");
         }
+        var quotedSecret = "\"" + clientSecret.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        process.StandardInput.WriteLine($"add-generic-password -U -s {MacOsKeychainServiceName} -a {MacOsKeychainAccountName} -w {quotedSecret}");
+        process.StandardInput.Close();
         process.WaitForExit();
         if (process.ExitCode != 0)
         {
@@ -149,7 +149,7 @@ public static class CredentialStoreService
             },
             RedirectStandardOutput = true
         };
-        var process = Process.Start(psi);
+        using var process = Process.Start(psi);
         // Output is read to the end before WaitForExit, so a full pipe cannot stall the child.
         // Trim removes the trailing newline that -w output ends with.
         var secret = process?.StandardOutput.ReadToEnd()?.Trim() ?? string.Empty;
@@ -171,7 +171,7 @@ public static class CredentialStoreService
         psi.ArgumentList.Add(MacOsKeychainServiceName);
         psi.ArgumentList.Add("-a");
         psi.ArgumentList.Add(MacOsKeychainAccountName);
-        var process = Process.Start(psi);
+        using var process = Process.Start(psi);
         // The exit code is ignored, so deleting a missing item is not an error.
         process?.WaitForExit();
     }
@@ -193,7 +193,7 @@ public static class CredentialStoreService
             RedirectStandardInput = true,
             RedirectStandardError = true
         };
-        var process = Process.Start(psi);
+        using var process = Process.Start(psi);
         if (process == null)
         {
             throw new InvalidOperationException("Failed to start secret-tool. Ensure libsecret-tools is installed.");
@@ -222,7 +222,7 @@ public static class CredentialStoreService
             },
             RedirectStandardOutput = true
         };
-        var process = Process.Start(psi);
+        using var process = Process.Start(psi);
         // Lookup prints nothing when no item matches, and that empty result gives the not-found
         // message.
         var secret = process?.StandardOutput.ReadToEnd()?.Trim() ?? string.Empty;
@@ -244,7 +244,7 @@ public static class CredentialStoreService
         psi.ArgumentList.Add(LinuxSecretServiceName);
         psi.ArgumentList.Add("account");
         psi.ArgumentList.Add(LinuxSecretAccountName);
-        var process = Process.Start(psi);
+        using var process = Process.Start(psi);
         process?.WaitForExit();
     }
 }

@@ -172,10 +172,11 @@ public class JobTests
     }
 
     [Fact]
-    public void Logout_RemovesTheNamedAccountOrAll()
+    public void Logout_RemovesTheNamedAccountOrAll_AndClosedInputPicksNoCachedAccount()
     {
         Login();
         Assert.Equal(0, EzsshWith(new() { ["STANDIN_USER"] = "bob@contoso.example" }, "x\n", "interactive", "-u", "bob@contoso.example").Code);
+        Assert.Equal(0, Ezssh("", "certificate", "-e", "root@localhost").Code);
 
         var one = Ezssh("", "logout", "-u", "BOB@contoso.example");
         Assert.Contains("Successfully logged out user: BOB@contoso.example", one.Output);
