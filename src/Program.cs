@@ -71,7 +71,7 @@ class Program
                 break;
             case "batchssh":
                 if (!inputManager.ValidateBatchInputs()) return;
-                await magicManager.BatchSSHUserAsync(inputManager._endpoinFile, inputManager._sendCommand, true);
+                await magicManager.BatchSSHUserAsync(inputManager._endpointFile, inputManager._sendCommand, true);
                 break;
             case "git":
                 if (!inputManager.ValidateGitCommand()) return;

@@ -114,7 +114,7 @@ namespace ezssh.Managers
         /// </summary>
         public SSHInputModel? _sshInfo { get; set; }
         public string _command { get; set; }
-        public string _endpoinFile { get; set; }
+        public string _endpointFile { get; set; }
         /// <summary>
         /// Holds the batch command for batchssh and the git command for git. ValidateGitCommand may
         /// rewrite it.
@@ -130,7 +130,7 @@ namespace ezssh.Managers
         public InputManager()
         {
             _command = string.Empty;
-            _endpoinFile = string.Empty;
+            _endpointFile = string.Empty;
             _userName = string.Empty;
             _sendCommand = string.Empty;
             _loginOptions = new LoginOptions();
@@ -198,7 +198,7 @@ namespace ezssh.Managers
         {
             _command = "batchssh";
             _sendCommand = opts.Command;
-            _endpoinFile = opts.File;
+            _endpointFile = opts.File;
             _userName = opts.UserName;
             return 0;
         }
@@ -351,7 +351,7 @@ namespace ezssh.Managers
         {
             // The check only looks at the file name's ending, and it is case-sensitive, so
             // "hosts.CSV" is rejected. Whether the file exists is not checked here.
-            if (string.IsNullOrWhiteSpace(_endpoinFile) || !_endpoinFile.EndsWith(".csv"))
+            if (string.IsNullOrWhiteSpace(_endpointFile) || !_endpointFile.EndsWith(".csv"))
             {
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine("Error: please enter the path to a valid .csv file");

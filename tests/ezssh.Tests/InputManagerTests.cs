@@ -30,7 +30,7 @@ public class InputManagerTests
         Assert.Equal(("cert", 1, 22, false, false), (cert._command, cert._sshInfo!.CertLength, cert._sshInfo.Port, cert._sshInfo.Jit, cert._sshInfo.Agent));
 
         var batch = Parse(0, "batchSSH", "-f", "hosts.csv", "-c", "uptime", "-u", "bob");
-        Assert.Equal(("batchssh", "hosts.csv", "uptime", "bob"), (batch._command, batch._endpoinFile, batch._sendCommand, batch._userName));
+        Assert.Equal(("batchssh", "hosts.csv", "uptime", "bob"), (batch._command, batch._endpointFile, batch._sendCommand, batch._userName));
 
         var git = Parse(0, "git", "-c", "pull");
         Assert.Equal(("git", "pull"), (git._command, git._sendCommand));
