@@ -44,11 +44,11 @@ public static class AuthenticationService
         {
             // This can return null when the user answers x or no cached name matches. MSAL turns a
             // null account into MsalUiRequiredException, so the catch below opens the browser.
-            var selectedAccounts = GetSelectedAccount(accounts.ToList(), userName);
+            var selectedAccount = GetSelectedAccount(accounts.ToList(), userName);
 
             try
             {
-                result = await app.AcquireTokenSilent(scopes, selectedAccounts)
+                result = await app.AcquireTokenSilent(scopes, selectedAccount)
                     .ExecuteAsync();
             }
             catch (MsalUiRequiredException)
