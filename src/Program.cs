@@ -55,7 +55,7 @@ class Program
                 break;
             case "interactive":
                 Console.ForegroundColor = ConsoleColor.Magenta;
-                Console.WriteLine($"Welcome to EZSSH Interactive Mode");
+                Console.WriteLine("Welcome to EZSSH Interactive Mode");
                 Console.ResetColor();
                 await magicManager.StartInteractiveCommands();
                 break;

@@ -240,7 +240,7 @@ namespace ezssh.Managers
                     switch (err.Tag)
                     {
                         case ErrorType.BadFormatTokenError:
-                            Console.WriteLine($"  - Bad format in argument");
+                            Console.WriteLine("  - Bad format in argument");
                             break;
                         case ErrorType.MissingValueOptionError:
                             // The pattern match guards the cast. If the error is not of the
@@ -257,10 +257,10 @@ namespace ezssh.Managers
                                 Console.WriteLine($"  - Missing required option: --{missingOption.NameInfo.NameText}");
                             break;
                         case ErrorType.BadVerbSelectedError:
-                            Console.WriteLine($"  - Invalid command specified");
+                            Console.WriteLine("  - Invalid command specified");
                             break;
                         case ErrorType.NoVerbSelectedError:
-                            Console.WriteLine($"  - No command specified. Use one of: login, interactive, certificate, ssh, batchSSH, git, logout");
+                            Console.WriteLine("  - No command specified. Use one of: login, interactive, certificate, ssh, batchSSH, git, logout");
                             break;
                         case ErrorType.BadFormatConversionError:
                             if (err is BadFormatConversionError badFormat)

@@ -91,7 +91,7 @@ public static class CredentialStoreService
         var filePath = Path.Combine(FileService.CreateFilePath(string.Empty, "ezssh"), WindowsEncryptedSecretFileName);
         if (!File.Exists(filePath))
         {
-            outputService.WriteError($"Service principal secret not found. Please run 'ezssh login --service-principal' again.");
+            outputService.WriteError("Service principal secret not found. Please run 'ezssh login --service-principal' again.");
             return null;
         }
         var encryptedBytes = File.ReadAllBytes(filePath);
@@ -157,7 +157,7 @@ public static class CredentialStoreService
 
         if (string.IsNullOrEmpty(secret))
         {
-            outputService.WriteError($"Service principal secret not found. Please run 'ezssh login --service-principal' again.");
+            outputService.WriteError("Service principal secret not found. Please run 'ezssh login --service-principal' again.");
             return null;
         }
         return secret;
@@ -230,7 +230,7 @@ public static class CredentialStoreService
 
         if (string.IsNullOrEmpty(secret))
         {
-            outputService.WriteError($"Service principal secret not found. Please run 'ezssh login --service-principal' again.");
+            outputService.WriteError("Service principal secret not found. Please run 'ezssh login --service-principal' again.");
             return null;
         }
         return secret;
