@@ -166,8 +166,8 @@ public class MagicManager
             var cells = line.Split(',').Select(c => c.Trim()).ToList();
             string Cell(string name) => columns.IndexOf(name) is var i && i >= 0 && i < cells.Count ? cells[i] : "";
             var sshInfo = new SSHInputModel($"{Cell("username")}@{Cell("endpoint")}", Cell("policytype"),
-                int.TryParse(Cell("certificatelength"), out var hours) ? hours : 1, Cell("policyid"), 22,
-                bool.TryParse(Cell("jit"), out var jit) && jit)
+                int.TryParse(Cell("certificatelength"), out var hours) ? hours : 1, Cell("policyid"),
+                jit: bool.TryParse(Cell("jit"), out var jit) && jit)
             {
                 UserName = Cell("username"),
                 Endpoint = Cell("endpoint")
